@@ -1,0 +1,216 @@
+namespace Resto.Front.Api.EqwaPaymentPlugin
+{
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Reflection;
+    using System.Threading;
+    using System.Windows;
+    using System.Windows.Threading;
+    using System.Xml.Linq;
+    using Resto.Front.Api.Attributes;
+    using Resto.Front.Api.Data.Cheques;
+
+    /// <summary>
+    /// Plugin entry point. It registers the payment system, adds a settlement menu button and hooks
+    /// session close, then initialises the terminal library.
+    /// </summary>
+    [PluginLicenseModuleId(21016318)]
+    public class EqwaPaymentPlugin : IFrontPlugin
+    {
+        private readonly Stack<IDisposable> subscriptions;
+        private readonly EqwaPaymentProcessor paymentProcessor1;
+
+        public static string AssemblyDirectory
+        {
+            get
+            {
+                // CodeBase is a URI, so the path is unescaped before use. Otherwise spaces would
+                // stay as %20 and the directory would not resolve.
+                var uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
+            }
+        }
+
+        public EqwaPaymentPlugin()
+        {
+            // Must run first so that Application.Current exists for the wait dialog, even when the
+            // host has no WPF application.
+            InitializeUiDispatcher();
+
+            StreamWriter outStream;
+            try
+            {
+                // OpenOrCreate does not truncate the file, so a shorter run leaves old bytes at
+                // the end. If opening fails, the constructor returns before anything is registered
+                // and subscriptions stays null.
+                outStream = new StreamWriter(new FileStream(Path.Combine(AssemblyDirectory, "log.txt"), FileMode.OpenOrCreate, FileAccess.Write));
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("Cannot open Redirect.txt for writing");
+                Console.WriteLine(ex.Message);
+                return;
+            }
+
+            Console.SetOut(outStream);
+            this.subscriptions = new Stack<IDisposable>();
+            this.paymentProcessor1 = new EqwaPaymentProcessor();
+            this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(this.paymentProcessor1,
+                true, Data.Payments.FiscalPaymentTypeGroup.Electronically));
+
+            this.subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Eqwa: Сверка итогов", this.CloseSession));
+            // Settlement runs automatically when the cafe session closes, as well as from the menu
+            // button.
+            this.subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(this.CloseSession));
+
+            string redirectFile = $"setup.txt";
+
+            // Expands the {path}, {type} and {url} placeholders in the setup template. The result
+            // is written to the data storage directory and not back to the plugin folder.
+            var setup =
+                File.ReadAllText(Path.Combine(AssemblyDirectory, "library", "setup.txt"))
+                .Replace("{path}", Path.Combine(AssemblyDirectory, "library"))
+                .Replace("{type}", Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.type)
+                .Replace("{url}", Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.url);
+
+            // Removes files in data storage created more than a day ago. setup.txt is rewritten
+            // just after, so a fresh copy always exists before Init.
+            foreach (var fileName in Directory.GetFiles(PluginContext.Integration.GetDataStorageDirectoryPath()))
+            {
+                if (File.GetCreationTime(fileName) < DateTime.Now.AddDays(-1))
+                {
+                    File.Delete(fileName);
+                }
+            }
+
+            var setupPath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), redirectFile);
+            File.WriteAllText(setupPath, setup);
+
+            PluginContext.Log.Info($"Setup:\r\n{setup}");
+
+            // A non-zero result only shows a warning. The payment system stays registered anyway.
+            int res = Eqwa.TRPOSX_Init(setupPath);
+            PluginContext.Log.Info($"Init response: {res.ToString()}");
+
+            if (res != 0)
+            {
+                PluginContext.Operations.AddWarningMessage("Eqwa: Ошибка при инициализации терминала", "Eqwa");
+            }
+        }
+
+        /// <summary>
+        /// Adapts the menu button's (view manager, printer) tuple to the order the session-closing
+        /// overload takes.
+        /// </summary>
+        private void CloseSession((Resto.Front.Api.UI.IViewManager, IReceiptPrinter) ctx)
+        {
+            CloseSession((ctx.Item2, ctx.Item1));
+        }
+
+        /// <summary>
+        /// Runs settlement on a worker thread while a modal wait window blocks the UI thread. The
+        /// worker closes the window when it finishes. If the worker finishes before the window is
+        /// assigned, waitWindow is still null, nothing closes, and the dialog stays open until the
+        /// user closes it.
+        /// </summary>
+        private void CloseSession((IReceiptPrinter, Resto.Front.Api.UI.IViewManager) ctx)
+        {
+            WaitWindow waitWindow = null;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                this.CloseSession(ctx.Item1);
+                Application.Current.Dispatcher.Invoke(() =>
+                {
+                    waitWindow?.Close();
+                });
+            });
+            Application.Current.Dispatcher.Invoke(() =>
+            {
+                waitWindow = new WaitWindow("Пожалуйста, подождите");
+                waitWindow.ShowDialog();
+            });
+
+        }
+
+        private void CloseSession(IReceiptPrinter printer)
+        {
+            try
+            {
+                string response_string;
+                string receipt_string;
+
+                Eqwa.CloseSession(out response_string, out receipt_string);
+
+                var slip = new XElement("doc");
+
+                // The receipt can contain a literal backslash-r-backslash-n sequence rather than
+                // real line breaks, so that text is turned into newlines first. Empty lines are
+                // skipped in this slip only.
+                foreach (var line in receipt_string.Replace("\\r\\n", "\n").Split('\n'))
+                {
+                    if (!string.IsNullOrEmpty(line))
+                        slip.Add(new XElement("left", line));
+                }
+
+                printer.Print(new ReceiptSlip
+                {
+                    Doc = slip,
+                });
+            }
+            catch (Exception ex)
+            {
+                PluginContext.Log.Error(ex.ToString());
+            }
+        }
+
+        public void Dispose()
+        {
+            // Shuts down the dispatcher even when the host owns Application.Current, not only when
+            // InitializeUiDispatcher created it.
+            ShutdownUiDispatcher();
+            while (this.subscriptions.Count > 0)
+            {
+                this.subscriptions.Pop().Dispose();
+            }
+        }
+
+        private static void InitializeUiDispatcher()
+        {
+            if (Application.Current != null)
+            {
+                return;
+            }
+
+            // Blocks until the new STA thread's Application has started, so Application.Current is
+            // usable as soon as this method returns.
+            using (var uiThreadStartedSignal = new ManualResetEvent(false))
+            {
+                var uiThread = new Thread(() =>
+                {
+                    var app = new Application
+                    {
+                        ShutdownMode = ShutdownMode.OnExplicitShutdown
+                    };
+                    StartupEventHandler startupHandler = null;
+                    startupHandler = (s, e) =>
+                    {
+                        uiThreadStartedSignal.Set();
+                        app.Startup -= startupHandler;
+                    };
+                    app.Startup += startupHandler;
+                    app.Run();
+                });
+
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.Start();
+                uiThreadStartedSignal.WaitOne();
+            }
+        }
+
+        private static void ShutdownUiDispatcher()
+        {
+            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+        }
+    }
+}
