@@ -48,8 +48,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             int receipt_len;
             TRPOSX_Proc(reqStr, out response_len, out receipt_len);
 
-            // Buffers are sized from the lengths TRPOSX_Proc reported and are not freed in this
-            // method.
+            // Buffers are sized from the lengths TRPOSX_Proc reported and freed once their text is
+            // read.
             IntPtr respond = Marshal.AllocHGlobal(response_len);
             IntPtr receipt = Marshal.AllocHGlobal(receipt_len);
 
@@ -57,6 +57,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
             response_string = Marshal.PtrToStringAnsi(respond);
             string receiptAnsi = Marshal.PtrToStringAnsi(receipt);
+            Marshal.FreeHGlobal(respond);
+            Marshal.FreeHGlobal(receipt);
 
             // Re-reads the receipt's bytes under code page 1251 and decodes them as UTF-8. This
             // only works if the library returns UTF-8 text that was marshalled as ANSI.
@@ -91,6 +93,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             string receiptAnsi = Marshal.PtrToStringAnsi(receipt);
 
             response_string = Marshal.PtrToStringAnsi(respond);
+            Marshal.FreeHGlobal(respond);
+            Marshal.FreeHGlobal(receipt);
             receipt_string = Encoding.UTF8.GetString(Encoding.GetEncoding(1251).GetBytes(receiptAnsi));
 
             PluginContext.Log.Info($"Response: {response_string}");
@@ -121,6 +125,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             string receiptAnsi = Marshal.PtrToStringAnsi(receipt);
 
             response_string = Marshal.PtrToStringAnsi(respond);
+            Marshal.FreeHGlobal(respond);
+            Marshal.FreeHGlobal(receipt);
             receipt_string = Encoding.UTF8.GetString(Encoding.GetEncoding(1251).GetBytes(receiptAnsi));
 
             PluginContext.Log.Info($"Response: {response_string}");
@@ -151,6 +157,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             response_string = Marshal.PtrToStringAnsi(respond);
 
             string receiptAnsi = Marshal.PtrToStringAnsi(receipt);
+            Marshal.FreeHGlobal(respond);
+            Marshal.FreeHGlobal(receipt);
 
             receipt_string = Encoding.UTF8.GetString(Encoding.GetEncoding(1251).GetBytes(receiptAnsi));
 

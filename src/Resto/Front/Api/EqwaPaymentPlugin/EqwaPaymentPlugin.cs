@@ -21,6 +21,11 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         private readonly Stack<IDisposable> subscriptions;
         private readonly EqwaPaymentProcessor paymentProcessor1;
 
+        /// <summary>
+        /// The dispatcher InitializeUiDispatcher started, or null when the host has its own.
+        /// </summary>
+        private static Dispatcher ownDispatcher;
+
         public static string AssemblyDirectory
         {
             get
@@ -37,24 +42,23 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             // Must run first so that Application.Current exists for the wait dialog, even when the
             // host has no WPF application.
             InitializeUiDispatcher();
+            this.subscriptions = new Stack<IDisposable>();
 
             StreamWriter outStream;
             try
             {
-                // OpenOrCreate does not truncate the file, so a shorter run leaves old bytes at
-                // the end. If opening fails, the constructor returns before anything is registered
-                // and subscriptions stays null.
-                outStream = new StreamWriter(new FileStream(Path.Combine(AssemblyDirectory, "log.txt"), FileMode.OpenOrCreate, FileAccess.Write));
+                // Create truncates the file, so each start writes a fresh log. If opening fails, the
+                // constructor returns before anything is registered, with nothing for Dispose to undo.
+                outStream = new StreamWriter(new FileStream(Path.Combine(AssemblyDirectory, "log.txt"), FileMode.Create, FileAccess.Write));
             }
             catch (Exception ex)
             {
-                Console.WriteLine("Cannot open Redirect.txt for writing");
+                Console.WriteLine("Cannot open log.txt for writing");
                 Console.WriteLine(ex.Message);
                 return;
             }
 
             Console.SetOut(outStream);
-            this.subscriptions = new Stack<IDisposable>();
             this.paymentProcessor1 = new EqwaPaymentProcessor();
             this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(this.paymentProcessor1,
                 true, Data.Payments.FiscalPaymentTypeGroup.Electronically));
@@ -110,24 +114,22 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
         /// <summary>
         /// Runs settlement on a worker thread while a modal wait window blocks the UI thread. The
-        /// worker closes the window when it finishes. If the worker finishes before the window is
-        /// assigned, waitWindow is still null, nothing closes, and the dialog stays open until the
-        /// user closes it.
+        /// window is created before the worker starts, so the worker's close always reaches it: a
+        /// close that comes before the dialog shows waits on the dispatcher until ShowDialog runs.
         /// </summary>
         private void CloseSession((IReceiptPrinter, Resto.Front.Api.UI.IViewManager) ctx)
         {
-            WaitWindow waitWindow = null;
-            System.Threading.Tasks.Task.Run(() =>
-            {
-                this.CloseSession(ctx.Item1);
-                Application.Current.Dispatcher.Invoke(() =>
-                {
-                    waitWindow?.Close();
-                });
-            });
             Application.Current.Dispatcher.Invoke(() =>
             {
-                waitWindow = new WaitWindow("Пожалуйста, подождите");
+                var waitWindow = new WaitWindow("Пожалуйста, подождите");
+                System.Threading.Tasks.Task.Run(() =>
+                {
+                    this.CloseSession(ctx.Item1);
+                    Application.Current.Dispatcher.Invoke(() =>
+                    {
+                        waitWindow.Close();
+                    });
+                });
                 waitWindow.ShowDialog();
             });
 
@@ -166,8 +168,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
         public void Dispose()
         {
-            // Shuts down the dispatcher even when the host owns Application.Current, not only when
-            // InitializeUiDispatcher created it.
+            // Shuts down only the dispatcher InitializeUiDispatcher created, never the host's.
             ShutdownUiDispatcher();
             while (this.subscriptions.Count > 0)
             {
@@ -192,6 +193,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                     {
                         ShutdownMode = ShutdownMode.OnExplicitShutdown
                     };
+                    ownDispatcher = app.Dispatcher;
                     StartupEventHandler startupHandler = null;
                     startupHandler = (s, e) =>
                     {
@@ -210,7 +212,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
         private static void ShutdownUiDispatcher()
         {
-            Application.Current.Dispatcher.BeginInvokeShutdown(DispatcherPriority.Normal);
+            ownDispatcher?.BeginInvokeShutdown(DispatcherPriority.Normal);
         }
     }
 }
