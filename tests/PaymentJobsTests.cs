@@ -9,6 +9,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin.Tests
     using System.Linq;
     using System.Reflection;
     using System.Runtime.Serialization;
+    using Resto.Front.Api.Data.Cheques;
     using Resto.Front.Api.Exceptions;
     using Xunit;
 
@@ -38,12 +39,12 @@ namespace Resto.Front.Api.EqwaPaymentPlugin.Tests
             Console.SetIn(this.consoleIn);
         }
 
-        private (Guid OrderId, PaymentDataContext Context) Pay(int number, decimal sum)
+        private (Guid OrderId, PaymentDataContext Context) Pay(int number, decimal sum, IReceiptPrinter printer = null)
         {
             var orderId = Guid.NewGuid();
             var context = new PaymentDataContext();
             this.host.Orders[orderId] = new Order { OpenTime = new DateTime(2024, 3, 5, 10, 0, 0), Number = number };
-            this.processor.Pay(sum, this.host.Orders[orderId], null, Guid.NewGuid(), null, null, this.host, this.host, this.host, context);
+            this.processor.Pay(sum, this.host.Orders[orderId], null, Guid.NewGuid(), null, null, this.host, printer ?? this.host, this.host, context);
             return (orderId, context);
         }
 
@@ -144,6 +145,34 @@ namespace Resto.Front.Api.EqwaPaymentPlugin.Tests
             Console.SetIn(new StringReader(NewLine));
             var failed = Assert.Throws<PaymentActionFailedException>(() => this.processor.ReturnPaymentWithoutOrder(1m, null, Guid.Empty, null, null, this.host, this.host));
             Assert.Equal("Ошибка при возврате", failed.Message);
+
+            // After settlement the terminal declines the void, so the payment is refunded.
+            var payment = this.Pay(18, 3m);
+            var silentPayment = this.Pay(19, 4m);
+            Eqwa.CloseSession(out _, out _);
+            this.processor.ReturnPayment(3m, payment.OrderId, Guid.Empty, Guid.NewGuid(), null, null, this.host, this.host, payment.Context);
+            this.processor.ReturnPaymentSilently(4m, silentPayment.OrderId, Guid.Empty, Guid.NewGuid(), null, null, this.host, silentPayment.Context);
+            Assert.Contains($"REFUND{NewLine}AMOUNT 3.00 RUB{NewLine}INVOICE ", this.output.ToString());
+            Assert.Contains($"REFUND{NewLine}AMOUNT 4.00 RUB{NewLine}INVOICE ", this.output.ToString());
+        }
+
+        [Fact]
+        public void PrinterFailureLeavesTheOperationDone()
+        {
+            // The terminal's operation is done, so a slip the printer fails on does not fail it.
+            var printer = new FailingPrinter();
+            var payment = this.Pay(20, 6m, printer);
+            var otherPayment = this.Pay(21, 7m, printer);
+            this.processor.PaySilently(8m, new Order { OpenTime = DateTime.Now, Number = 22 }, null, Guid.NewGuid(), null, null, printer, new PaymentDataContext());
+            this.processor.ReturnPayment(6m, payment.OrderId, Guid.Empty, Guid.NewGuid(), null, null, printer, this.host, payment.Context);
+            this.processor.ReturnPaymentSilently(7m, otherPayment.OrderId, Guid.Empty, Guid.NewGuid(), null, null, printer, otherPayment.Context);
+            Console.SetIn(new StringReader("000042" + NewLine));
+            this.processor.ReturnPaymentWithoutOrder(8m, null, Guid.Empty, null, null, printer, this.host);
+        }
+
+        private class FailingPrinter : IReceiptPrinter
+        {
+            public void Print(ReceiptSlip slip) => throw new InvalidOperationException("Out of paper");
         }
     }
 }

@@ -11,9 +11,9 @@
 #define MAX_INVOICES 4096
 #define TEXT_SIZE 1024
 
-enum { UNKNOWN, OPEN, CLOSED };
+enum { UNKNOWN, OPEN, CLOSED, SETTLED };
 
-static int invoice_state[MAX_INVOICES]; /* OPEN once approved, CLOSED once voided or refunded */
+static int invoice_state[MAX_INVOICES]; /* OPEN once approved, SETTLED by an STL, CLOSED once voided or refunded */
 static int last_invoice;
 static int settlement_count;            /* operations approved since the last STL */
 static long settlement_total;           /* their sum in minor units, refunds and voids subtracted */
@@ -79,7 +79,7 @@ int TRPOSX_Proc(const char *request, int *response_len, int *receipt_len)
     char token[256], merchant[256], message[16], currency[16], rrn[64], amount_text[32], result[32];
     const char *operation = NULL;
     long amount;
-    int invoice = 0, refunded;
+    int invoice = 0, refunded, settled;
 
     field(request, "Token", token, sizeof token);
     field(request, "MerchantNo", merchant, sizeof merchant);
@@ -107,8 +107,10 @@ int TRPOSX_Proc(const char *request, int *response_len, int *receipt_len)
     } else if (strcmp(message, "VOI") == 0) {
         operation = "VOID";
         invoice = invoice_of(rrn);
-        refused = invoice_state[invoice] != OPEN;
-        if (!refused) {
+        refused = invoice_state[invoice] != OPEN && invoice_state[invoice] != SETTLED;
+        if (invoice_state[invoice] == SETTLED) {
+            invoice = 0; /* a settled payment can only be refunded: the void is declined */
+        } else if (!refused) {
             invoice_state[invoice] = CLOSED;
             settlement_total -= amount;
         }
@@ -117,6 +119,9 @@ int TRPOSX_Proc(const char *request, int *response_len, int *receipt_len)
         snprintf(response, sizeof response, "Approved=Y\nCount=%d\nTotal=%ld", settlement_count, settlement_total);
         snprintf(receipt, sizeof receipt, "PAYMENT TERMINAL\\r\\n\\r\\nSETTLEMENT\\r\\nCOUNT %d\\r\\nTOTAL %s",
                  settlement_count, amount_text);
+        for (settled = 1; settled <= last_invoice; settled++)
+            if (invoice_state[settled] == OPEN)
+                invoice_state[settled] = SETTLED;
         settlement_count = 0;
         settlement_total = 0;
     } else {

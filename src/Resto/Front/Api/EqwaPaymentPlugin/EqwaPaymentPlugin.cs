@@ -58,6 +58,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                 return;
             }
 
+            outStream.AutoFlush = true;
             Console.SetOut(outStream);
             this.paymentProcessor1 = new EqwaPaymentProcessor();
             this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(this.paymentProcessor1,
@@ -142,7 +143,11 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                 string response_string;
                 string receipt_string;
 
-                Eqwa.CloseSession(out response_string, out receipt_string);
+                if (Eqwa.CloseSession(out response_string, out receipt_string) != 0)
+                {
+                    PluginContext.Operations.AddWarningMessage("Eqwa: Ошибка при сверке итогов", "Eqwa");
+                    return;
+                }
 
                 var slip = new XElement("doc");
 

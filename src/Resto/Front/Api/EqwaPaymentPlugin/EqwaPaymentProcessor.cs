@@ -20,7 +20,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 {
     /// <summary>
     /// Payment system adapter. Every terminal failure is surfaced as PaymentActionFailedException,
-    /// and any other exception is logged and wrapped in one.
+    /// and any other exception is logged and wrapped in one. A slip the printer fails on is only
+    /// logged, since the terminal's operation is already done.
     /// </summary>
     public class EqwaPaymentProcessor : IPaymentProcessor
     {
@@ -119,10 +120,17 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                         slip.Add(new XElement("left", line));
                     }
 
-                    printer.Print(new ReceiptSlip
+                    try
                     {
-                        Doc = slip,
-                    });
+                        printer.Print(new ReceiptSlip
+                        {
+                            Doc = slip,
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }
             }
             catch (PaymentActionFailedException ex)
@@ -187,10 +195,17 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                         slip.Add(new XElement("left", line));
                     }
 
-                    printer.Print(new ReceiptSlip
+                    try
                     {
-                        Doc = slip,
-                    });
+                        printer.Print(new ReceiptSlip
+                        {
+                            Doc = slip,
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }
             }
             catch (PaymentActionFailedException ex)
@@ -206,9 +221,9 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         }
 
         /// <summary>
-        /// Tries a void with the stored InvoiceNumber and falls back to a refund if the void fails
-        /// or returns nothing. A null orderId throws at .Value and is reported as a payment
-        /// failure.
+        /// Tries a void with the stored InvoiceNumber and falls back to a refund if the void fails,
+        /// is declined or returns nothing. A null orderId throws at .Value and is reported as a
+        /// payment failure.
         /// </summary>
         public void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, UI.IViewManager viewManager, IPaymentDataContext context)
         {
@@ -224,7 +239,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                 // Return fallback.
                 var ret = Eqwa.Void(order.OpenTime, order.Number.ToString(), lines.FirstOrDefault(a => a.key == "InvoiceNumber")?.value, sum, out respond, out receipt);
 
-                if (ret != 0 || string.IsNullOrEmpty(respond))
+                if (ret != 0 || string.IsNullOrEmpty(respond) || respond.Split('\n')[0].Split('=')[1] != "Y")
                 {
                     PluginContext.Log.Info("Void error, try to return");
                     ret = Eqwa.Return(order.OpenTime, order.Number.ToString(), lines.FirstOrDefault(a => a.key == "InvoiceNumber")?.value, sum, out respond, out receipt);
@@ -251,10 +266,17 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                         slip.Add(new XElement("left", line));
                     }
 
-                    printer.Print(new ReceiptSlip
+                    try
                     {
-                        Doc = slip,
-                    });
+                        printer.Print(new ReceiptSlip
+                        {
+                            Doc = slip,
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }
             }
             catch (PaymentActionFailedException ex)
@@ -283,7 +305,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
                 var ret = Eqwa.Void(order.OpenTime, order.Number.ToString(), lines.FirstOrDefault(a => a.key == "InvoiceNumber")?.value, sum, out respond, out receipt);
 
-                if (ret != 0 || string.IsNullOrEmpty(respond))
+                if (ret != 0 || string.IsNullOrEmpty(respond) || respond.Split('\n')[0].Split('=')[1] != "Y")
                 {
                     ret = Eqwa.Return(order.OpenTime, order.Number.ToString(), lines.FirstOrDefault(a => a.key == "InvoiceNumber")?.value, sum, out respond, out receipt);
                 }
@@ -307,10 +329,17 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                         slip.Add(new XElement("left", line));
                     }
 
-                    printer.Print(new ReceiptSlip
+                    try
                     {
-                        Doc = slip,
-                    });
+                        printer.Print(new ReceiptSlip
+                        {
+                            Doc = slip,
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }
             }
             catch (PaymentActionFailedException ex)
@@ -363,10 +392,17 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                         slip.Add(new XElement("left", line));
                     }
 
-                    printer.Print(new ReceiptSlip
+                    try
                     {
-                        Doc = slip,
-                    });
+                        printer.Print(new ReceiptSlip
+                        {
+                            Doc = slip,
+                        });
+                    }
+                    catch (Exception ex)
+                    {
+                        PluginContext.Log.Error(ex.ToString());
+                    }
                 }
             }
             catch (PaymentActionFailedException ex)
