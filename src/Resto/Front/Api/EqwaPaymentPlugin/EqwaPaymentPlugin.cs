@@ -19,7 +19,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
     public class EqwaPaymentPlugin : IFrontPlugin
     {
         private readonly Stack<IDisposable> subscriptions;
-        private readonly EqwaPaymentProcessor paymentProcessor1;
+        private readonly EqwaPaymentProcessor paymentProcessor;
 
         /// <summary>
         /// The dispatcher InitializeUiDispatcher started, or null when the host has its own.
@@ -60,8 +60,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
             outStream.AutoFlush = true;
             Console.SetOut(outStream);
-            this.paymentProcessor1 = new EqwaPaymentProcessor();
-            this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(this.paymentProcessor1,
+            this.paymentProcessor = new EqwaPaymentProcessor();
+            this.subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(this.paymentProcessor,
                 true, Data.Payments.FiscalPaymentTypeGroup.Electronically));
 
             this.subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("Eqwa: Сверка итогов", this.CloseSession));
