@@ -69,8 +69,6 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             // button.
             this.subscriptions.Push(PluginContext.Notifications.CafeSessionClosing.Subscribe(this.CloseSession));
 
-            string redirectFile = $"setup.txt";
-
             // Expands the {path}, {type} and {url} placeholders in the setup template. The result
             // is written to the data storage directory and not back to the plugin folder.
             var setup =
@@ -89,7 +87,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
                 }
             }
 
-            var setupPath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), redirectFile);
+            var setupPath = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "setup.txt");
             File.WriteAllText(setupPath, setup);
 
             PluginContext.Log.Info($"Setup:\r\n{setup}");
