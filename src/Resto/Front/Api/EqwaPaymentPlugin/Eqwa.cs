@@ -29,7 +29,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         private static string HideToken(string request)
         {
-            var token = Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.token;
+            var token = Properties.Settings.Default.token;
             return string.IsNullOrEmpty(token) ? request : request.Replace(token, "***");
         }
 
@@ -40,7 +40,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         public static int Pay(DateTime openTime, int cheque, decimal sum, out string response_string, out string receipt_string)
         {
-            string reqStr = $"ECRReceiptNumber={openTime.ToString("ddMMyyyy") + cheque.ToString()}\r\nCurrency={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={cheque.ToString()}\r\nToken={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.token}\r\nMerchantNo={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.merchant}\r\nMessageID=PUR";
+            string reqStr = $"ECRReceiptNumber={openTime.ToString("ddMMyyyy") + cheque.ToString()}\r\nCurrency={Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={cheque.ToString()}\r\nToken={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=PUR";
 
             PluginContext.Log.Info(HideToken(reqStr));
 
@@ -77,7 +77,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         internal static int Return(DateTime? openTime, string cheque, string rrn, decimal sum, out string response_string, out string receipt_string)
         {
-            string reqStr = $"ECRReceiptNumber={rrn}\r\nCurrency={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={rrn.ToString()}\r\nToken={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.token}\r\nMerchantNo={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.merchant}\r\nMessageID=REF";
+            string reqStr = $"ECRReceiptNumber={rrn}\r\nCurrency={Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={rrn.ToString()}\r\nToken={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=REF";
 
             PluginContext.Log.Info(HideToken(reqStr));
 
@@ -109,7 +109,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         internal static int Void(DateTime? openTime, string cheque, string rrn, decimal sum, out string response_string, out string receipt_string)
         {
-            string reqStr = $"ECRReceiptNumber={rrn}\r\nCurrency={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={rrn.ToString()}\r\nToken={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.token}\r\nMerchantNo={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.merchant}\r\nMessageID=VOI";
+            string reqStr = $"ECRReceiptNumber={rrn}\r\nCurrency={Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={rrn.ToString()}\r\nToken={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=VOI";
 
             PluginContext.Log.Info(HideToken(reqStr));
 
@@ -141,7 +141,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         internal static int CloseSession(out string response_string, out string receipt_string)
         {
-            string reqStr = $"Token={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.token}\r\nMerchantNo={Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.merchant}\r\nMessageID=STL";
+            string reqStr = $"Token={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=STL";
 
             PluginContext.Log.Info(HideToken(reqStr));
 

@@ -74,8 +74,8 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
             var setup =
                 File.ReadAllText(Path.Combine(AssemblyDirectory, "library", "setup.txt"))
                 .Replace("{path}", Path.Combine(AssemblyDirectory, "library"))
-                .Replace("{type}", Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.type)
-                .Replace("{url}", Resto.Front.Api.EqwaPaymentPlugin.Properties.Settings.Default.url);
+                .Replace("{type}", Properties.Settings.Default.type)
+                .Replace("{url}", Properties.Settings.Default.url);
 
             // Removes files in data storage created more than a day ago. setup.txt is rewritten
             // just after, so a fresh copy always exists before Init.
