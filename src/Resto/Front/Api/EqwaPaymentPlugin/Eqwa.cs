@@ -40,7 +40,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// </summary>
         public static int Pay(DateTime openTime, int cheque, decimal sum, out string response_string, out string receipt_string)
         {
-            string reqStr = $"ECRReceiptNumber={openTime.ToString("ddMMyyyy") + cheque.ToString()}\r\nCurrency={Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={cheque.ToString()}\r\nToken={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=PUR";
+            string reqStr = $"ECRReceiptNumber={openTime:ddMMyyyy}{cheque}\r\nCurrency={Properties.Settings.Default.currency}\r\nTransactionAmount={(int)(sum * 100)}\r\nECRnumber={cheque}\r\nToken={Properties.Settings.Default.token}\r\nMerchantNo={Properties.Settings.Default.merchant}\r\nMessageID=PUR";
 
             PluginContext.Log.Info(HideToken(reqStr));
 

@@ -94,7 +94,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
 
             // A non-zero result only shows a warning. The payment system stays registered anyway.
             int res = Eqwa.TRPOSX_Init(setupPath);
-            PluginContext.Log.Info($"Init response: {res.ToString()}");
+            PluginContext.Log.Info($"Init response: {res}");
 
             if (res != 0)
             {
