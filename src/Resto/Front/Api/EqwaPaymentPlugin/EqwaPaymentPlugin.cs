@@ -5,6 +5,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
     using System.IO;
     using System.Reflection;
     using System.Threading;
+    using System.Threading.Tasks;
     using System.Windows;
     using System.Windows.Threading;
     using System.Xml.Linq;
@@ -106,7 +107,7 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// Adapts the menu button's (view manager, printer) tuple to the order the session-closing
         /// overload takes.
         /// </summary>
-        private void CloseSession((Resto.Front.Api.UI.IViewManager, IReceiptPrinter) ctx)
+        private void CloseSession((UI.IViewManager, IReceiptPrinter) ctx)
         {
             CloseSession((ctx.Item2, ctx.Item1));
         }
@@ -116,12 +117,12 @@ namespace Resto.Front.Api.EqwaPaymentPlugin
         /// window is created before the worker starts, so the worker's close always reaches it: a
         /// close that comes before the dialog shows waits on the dispatcher until ShowDialog runs.
         /// </summary>
-        private void CloseSession((IReceiptPrinter, Resto.Front.Api.UI.IViewManager) ctx)
+        private void CloseSession((IReceiptPrinter, UI.IViewManager) ctx)
         {
             Application.Current.Dispatcher.Invoke(() =>
             {
                 var waitWindow = new WaitWindow("Пожалуйста, подождите");
-                System.Threading.Tasks.Task.Run(() =>
+                Task.Run(() =>
                 {
                     this.CloseSession(ctx.Item1);
                     Application.Current.Dispatcher.Invoke(() =>
